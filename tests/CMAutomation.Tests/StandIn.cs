@@ -113,11 +113,12 @@ namespace CMAutomation.Tests
             return (int)Execute("CMSystem", "select count(*) from dbo.WebSession");
         }
 
-        /// <summary>Empties every table of the company catalog.</summary>
+        /// <summary>Empties every table of the company catalog and the web sessions.</summary>
         public void Reset()
         {
             foreach (string table in new[] { "COMPANY", "OOHEAD", "OODET", "qCustomer", "SEASHEAD", "PARTCODE", "ORDSHEAD", "BACKHEAD", "BILLHEAD", "INVHHEAD", "INDHHEAD" })
                 Company("delete dbo." + table);
+            Execute("CMSystem", "delete dbo.WebSession");
         }
 
         public void Dispose()

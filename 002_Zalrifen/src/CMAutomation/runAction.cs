@@ -757,7 +757,7 @@ namespace Zalrifen.CMAutomation
                 if (ExportSystem != null && ExportSystem != -1)
                     query += " and c.EXPORTSYS = @ExportSystem";
                 if (!string.IsNullOrEmpty(proctype))
-                    query += " and bh.PROCTYPE = @ProcType";
+                    query += " and oh.PROCTYPE = @ProcType";
 
                 using (SqlCommand sqlCommand = new SqlCommand(query, sqlConnection))
                 {
