@@ -341,7 +341,7 @@ namespace CardManager.CMConfiguration
             snameOut = companyletter == "" || !keys.appendCompany ? ReadRegistryString("Data Sources\\\\" + keys.RegistryName, "DS Local Path") : ReadRegistryString("Data Sources\\\\" + keys.RegistryName + " " + companyletter, "DS Local Path");
             if (!UpdateAppSettingsFromRegistry) return snameOut;
 
-            cm = appSettings.NewConnection(SourceName);
+            cm = appSettings.NewConnection(keys.AppSettingsName);
             appSettings.AddAttribute(cm, "Folder_Path", snameOut);
             appSettings.SetConnection(companyletter, cm);
             appSettings.SaveSettings();
@@ -424,7 +424,7 @@ namespace CardManager.CMConfiguration
                     appSettings.AddAttribute(cm, "UserID", uid);
                     appSettings.AddAttribute(cm, "Password", Zalrifen.Shared.Utility.Crypto.StringEncrypt(pwd));
                     appSettings.AddAttribute(cm, "Integrated_Security", trusted ? "SSPI" : "");
-                    appSettings.AddAttribute(cm, "Provider", SysProvider);
+                    appSettings.AddAttribute(cm, "Provider", provider);
                     appSettings.AddAttribute(cm, "Auto_Translate", autoTranslate);
                     appSettings.SetConnection(companyletter, cm);
                     appSettings.SaveSettings();
@@ -440,7 +440,7 @@ namespace CardManager.CMConfiguration
                     uid = cm.Attributes["UserID"]?.Value ?? "";
                     pwd = Zalrifen.Shared.Utility.Crypto.StringDecrypt(Convert.ToString(cm.Attributes["Password"]?.Value ?? ""));
                     trusted = cm.Attributes["Integrated_Security"]?.Value == "SSPI";
-                    SysProvider = cm.Attributes["Provider"]?.Value ?? "";
+                    provider = cm.Attributes["Provider"]?.Value ?? "";
                     autoTranslate = cm.Attributes["Auto_Translate"]?.Value ?? "";
                 }
 
@@ -457,7 +457,7 @@ namespace CardManager.CMConfiguration
                 if (key != null)
                 {
                     byte[] buffer = (byte[])key.GetValue(itemName);
-                    registryOut = Encoding.ASCII.GetString(buffer);
+                    registryOut = Encoding.ASCII.GetString(buffer, 0, buffer.Length - (buffer.Length > 0 && buffer[buffer.Length - 1] == 0 ? 1 : 0));
                     key.Close();
                 }
             }
