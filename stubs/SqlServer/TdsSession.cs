@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -62,8 +63,9 @@ namespace SqlServerStandIn
                     Send(response.ToArray());
                 }
             }
-            catch (IOException)
+            catch (Exception e)
             {
+                if (!(e is IOException)) Console.Error.WriteLine(e);
             }
             finally
             {
@@ -249,7 +251,7 @@ namespace SqlServerStandIn
                     {
                         foreach (Parameter p in parameters)
                         {
-                            if (System.Text.RegularExpressions.Regex.IsMatch(cmd.CommandText, p.Name + @"\b"))
+                            if (Regex.IsMatch(cmd.CommandText, p.Name + @"\b"))
                                 cmd.Parameters.AddWithValue(p.Name, TdsType.ToSqlite(p.Value));
                         }
 
@@ -270,7 +272,7 @@ namespace SqlServerStandIn
                             }
                             w.Done(doneToken, (ushort)(more | DoneCount), 0xC1, rows);
                         }
-                        else if (System.Text.RegularExpressions.Regex.IsMatch(sql, @"^\s*select\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        else if (Regex.IsMatch(sql, @"^\s*select\b", RegexOptions.IgnoreCase))
                         {
                             int rows = WriteResults(cmd, w);
                             w.Done(doneToken, (ushort)(more | DoneCount), 0xC1, rows);
