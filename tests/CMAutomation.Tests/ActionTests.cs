@@ -40,7 +40,7 @@ namespace CMAutomation.Tests
             string output = Run("/d:A", "/a:is_importorders", "/u:JOE", "/trace");
             Assert.Contains("Pocket Line Order Status True", output);
             Assert.Contains("checkOrdersToImport found 3", output);
-            Assert.Contains("CreateWebSession Completed JOE A", output);
+            Assert.Matches(@"CreateWebSession Completed JOE A .*Password=\*{5};", output);
             Assert.Contains("Is_ImportOrders " + ActiveXFailure, output);
         }
 
@@ -121,6 +121,10 @@ namespace CMAutomation.Tests
             output = Run("/d:A", "/a:op_processorders", "\"/p:season=S1|processtype=P\"");
             Assert.Contains("OP_ReadLineOrdersToProcess 2", output);
             Assert.DoesNotContain("Op_ProcessOrders Failed", output);
+
+            server.Company("insert into dbo.COMPANY values ('0105', 'Y Y', null)");
+            output = Run("/d:A", "/a:op_processorders", "/p:season=S1");
+            Assert.Contains("Op_ProcessOrders Failed", output);
         }
 
         [Fact]

@@ -33,13 +33,13 @@ namespace CMAutomation.Tests
             Assert.Equal(session.Connected.Value, byGuid.Connected.Value, TimeSpan.FromMilliseconds(4));
 
             Assert.True(session.updateSession(new string('x', 600), false));
-            Assert.True(session.updateCompanyKey("new key"));
+            Assert.True(byGuid.updateCompanyKey("new key"));
             var byUid = new webSession(system);
             Assert.True(byUid.loadSession(session.UID));
-            Assert.Equal(new object[] { guid, "HostNameOfTwentyFive", 600, false, "new key" },
+            Assert.Equal(new object[] { guid, "HostNameOfTwentyFiveChars", 600, false, "new key" },
                 new object[] { byUid.GUID, byUid.Host, byUid.Parameters.Length, byUid.Active, byUid.CompanyKey });
             Assert.True(byGuid.loadSession(guid));
-            Assert.Equal(500, byGuid.Parameters.Length);
+            Assert.Equal(600, byGuid.Parameters.Length);
 
             Assert.True(session.deleteSession());
             Assert.False(new webSession(system).loadSession(guid));
@@ -83,6 +83,10 @@ namespace CMAutomation.Tests
             var loaded = new webSession(system);
             Assert.True(loaded.loadSession(guid));
             Assert.Equal("Server=server;Database=CMCompanyT;User ID=op;Password=pw;Persist Security Info=True;MultipleActiveResultSets=True;Workstation ID=Host1;", loaded.CompanyKey);
+            session.deleteSession();
+
+            Assert.True(session.createSession("OPERATOR1", "Z", "old key", "Host1", "", out guid));
+            Assert.False(session.updateCompanyKeyFromRegistry());
             session.deleteSession();
         }
 

@@ -50,6 +50,7 @@ namespace Zalrifen.CMAutomation
         /// </summary>
         public string IS_ImportLineOrders()
         {
+            object oObject = null;
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportLineOrders");
@@ -58,7 +59,7 @@ namespace Zalrifen.CMAutomation
                 // GetTypeFromProgID returns null for an unregistered ProgID. CreateInstance then
                 // throws, and that exception ends up in the catch.
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-                object oObject = Activator.CreateInstance(oType);
+                oObject = Activator.CreateInstance(oType);
                 logger.Trace("ImportLineOrders Company " + CompanyLetter);
                 logger.Trace("ImportLineOrders Report Folder " + ReportFolder);
                 // Set Properties
@@ -77,9 +78,6 @@ namespace Zalrifen.CMAutomation
                 logger.Trace("Invoke CMInetServ200.CMInetServ.ImportLineOrders");
                 // Call Method
                 String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
-                // The COM object is released only on success. When an exception is thrown its
-                // release is left to the finalizer.
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
                 logger.Trace("Ended CMInetServ200.CMInetServ.ImportLineOrders " + result);
                 return result;
             }
@@ -95,6 +93,10 @@ namespace Zalrifen.CMAutomation
                 }
                 return result;
             }
+            finally
+            {
+                if (oObject != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
+            }
         }
 
         /// <summary>
@@ -103,13 +105,14 @@ namespace Zalrifen.CMAutomation
         /// </summary>
         public string IS_ImportLineOrdersByProfile(String Profile, String FileName, bool SplitBySeason, String HeadOffice)
         {
+            object oObject = null;
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportLineOrdersByProfile");
                 String command = "ImportLineOrdersByProfile";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-                object oObject = Activator.CreateInstance(oType);
+                oObject = Activator.CreateInstance(oType);
                 logger.Trace("ImportLineOrders Company " + CompanyLetter);
                 logger.Trace("ImportLineOrders Report Folder " + ReportFolder);
                 // Set Properties
@@ -123,7 +126,6 @@ namespace Zalrifen.CMAutomation
                 logger.Trace($"Invoke CMInetServ200.CMInetServ.ImportLineOrdersByProfile {Profile}, {FileName}, {SplitBySeason}, {HeadOffice}");
                 // Call Method
                 String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, new object[] { Profile, FileName, SplitBySeason, HeadOffice });
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
                 logger.Trace("Ended CMInetServ200.CMInetServ.ImportLineOrdersByProfile " + result);
                 return result;
             }
@@ -137,6 +139,10 @@ namespace Zalrifen.CMAutomation
                 }
                 return result;
             }
+            finally
+            {
+                if (oObject != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
+            }
         }
 
         /// <summary>
@@ -145,13 +151,14 @@ namespace Zalrifen.CMAutomation
         /// </summary>
         public string IS_ImportBillOrders()
         {
+            object oObject = null;
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.dlgImportBillOrders");
                 String command = "dlgImportBillOrders";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-                object oObject = Activator.CreateInstance(oType);
+                oObject = Activator.CreateInstance(oType);
                 logger.Trace("ImportBillOrders Company " + CompanyLetter);
                 logger.Trace("ImportBillOrders Report Folder " + ReportFolder);
                 // Set Properties
@@ -165,7 +172,6 @@ namespace Zalrifen.CMAutomation
                 logger.Trace("Invoke CMInetServ200.CMInetServ.dlgImportBillOrders");
                 // Call Method
                 String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
                 logger.Trace("Ended CMInetServ200.CMInetServ.dlgImportBillOrders " + result);
                 return result;
             }
@@ -179,6 +185,10 @@ namespace Zalrifen.CMAutomation
                 }
                 return result;
             }
+            finally
+            {
+                if (oObject != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
+            }
         }
 
         /// <summary>
@@ -186,13 +196,14 @@ namespace Zalrifen.CMAutomation
         /// </summary>
         public string IS_ImportTickets()
         {
+            object oObject = null;
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportTickets..");
                 String command = "ImportTickets";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-                object oObject = Activator.CreateInstance(oType);
+                oObject = Activator.CreateInstance(oType);
                 logger.Trace("ImportTickets Company " + CompanyLetter);
                 logger.Trace("ImportTickets Report Folder " + ReportFolder);
                 // Set Properties
@@ -206,7 +217,6 @@ namespace Zalrifen.CMAutomation
                 logger.Trace("Invoke CMInetServ200.CMInetServ.ImportTickets");
                 // Call Method
                 String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
                 logger.Trace($"Ended CMInetServ200.CMInetServ.ImportTickets {result}");
                 return result;
             }
@@ -220,6 +230,10 @@ namespace Zalrifen.CMAutomation
                 }
                 return result;
             }
+            finally
+            {
+                if (oObject != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
+            }
         }
 
         /// <summary>
@@ -227,13 +241,14 @@ namespace Zalrifen.CMAutomation
         /// </summary>
         public string IS_ImportCredits()
         {
+            object oObject = null;
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportCredits");
                 String command = "ImportCredits";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-                object oObject = Activator.CreateInstance(oType);
+                oObject = Activator.CreateInstance(oType);
                 logger.Trace("ImportCredits Company " + CompanyLetter);
                 logger.Trace("ImportCredits Report Folder " + ReportFolder);
                 // Set Properties
@@ -247,7 +262,6 @@ namespace Zalrifen.CMAutomation
                 logger.Trace("Invoke CMInetServ200.CMInetServ.ImportCredits");
                 // Call Method
                 String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
                 logger.Trace("Ended CMInetServ200.CMInetServ.ImportCredits " + result);
                 return result;
             }
@@ -260,6 +274,10 @@ namespace Zalrifen.CMAutomation
                     result += ": " + _e.InnerException.Message;
                 }
                 return result;
+            }
+            finally
+            {
+                if (oObject != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oObject);
             }
         }
     }

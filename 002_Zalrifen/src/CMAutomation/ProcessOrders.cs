@@ -63,7 +63,7 @@ namespace Zalrifen.CMAutomation
 		public string OP_ProcessOrders(int[] numbers, string ProcMode, string season)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -101,9 +101,6 @@ namespace Zalrifen.CMAutomation
 				// returned as the load-failure message, not passed to the component.
 				result = (string)objType.InvokeMember("ProcessLineOrdersProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { season, 0, false, (ProcMode == "B"), "D", false, numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.ProcessLineOrdersProgress " + result);
 
 				return result;
@@ -124,6 +121,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 
 
@@ -134,7 +136,7 @@ namespace Zalrifen.CMAutomation
 		public string OP_CreateInvoices(int[] numbers)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -167,9 +169,6 @@ namespace Zalrifen.CMAutomation
 				// to create from those orders alone.
 				result = (string)objType.InvokeMember("CreateInvoicesProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.CreateInvoicesProgress " + result);
 
 				return result;
@@ -184,6 +183,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 
 
@@ -194,7 +198,7 @@ namespace Zalrifen.CMAutomation
 		public string OP_CreateConsignmentTransfer(int[] numbers)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -226,9 +230,6 @@ namespace Zalrifen.CMAutomation
 				// method name differs.
 				result = (string)objType.InvokeMember("CreateConsignmentTransferProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.CreateConsignmentTransferProgress " + result);
 
 				return result;
@@ -243,6 +244,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 		#endregion
 
@@ -256,7 +262,7 @@ namespace Zalrifen.CMAutomation
 		public string TS_ServiceTickets(int[] numbers, string season, short warehouse, short minTickets, string serviceGroup, bool incBackLog, DateTime DespDate)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -289,9 +295,6 @@ namespace Zalrifen.CMAutomation
 				// widening them to int could stop the late-bound call from binding.
 				result = (string)objType.InvokeMember("ProcessTicketOrdersProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { season, warehouse, minTickets, serviceGroup, incBackLog, DespDate, numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.ProcessTicketOrdersProgress " + result);
 
 				return result;
@@ -306,6 +309,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 
 
@@ -316,7 +324,7 @@ namespace Zalrifen.CMAutomation
 		public string TS_PrintTickets(int[] numbers, string season, short warehouse, string ReportName, string SortOrder, string SortDetail, bool Reverse, string PrintType, string PrintOption, string PlanType, short TktStyle, string LoadedBy)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -348,9 +356,6 @@ namespace Zalrifen.CMAutomation
 				// TktStyle stays short for the same marshalling reason as warehouse.
 				result = (string)objType.InvokeMember("PrintTicketsProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { season, warehouse, ReportName, SortOrder, SortDetail, Reverse, PrintType, PrintOption, PlanType, TktStyle, LoadedBy, numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.PrintTicketsProgress " + result);
 
 				return result;
@@ -365,6 +370,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 		#endregion
 
@@ -376,7 +386,7 @@ namespace Zalrifen.CMAutomation
 		public string OP_PrintShippingDocs(int[] numbers, string season, short warehouse, string ReportName, short SortOrder, bool KeepCut, bool BackOrder, bool IncludeDesignDetails, string PrintType, string LoadedBy)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -409,9 +419,6 @@ namespace Zalrifen.CMAutomation
 				// match its own component signature.
 				result = (string)objType.InvokeMember("PrintShippingDocProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { season, warehouse, ReportName, SortOrder, KeepCut, BackOrder, IncludeDesignDetails, PrintType, LoadedBy, numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.PrintShippingDocProgress " + result);
 
 				return result;
@@ -426,6 +433,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 
 
@@ -436,7 +448,7 @@ namespace Zalrifen.CMAutomation
 		public string OP_PrintPickingList(int[] numbers, string season, short warehouse, string ReportName, short SortOrder, short SortDetails, string PrintType, string LoadedBy)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -468,9 +480,6 @@ namespace Zalrifen.CMAutomation
 				// SortOrder and SortDetails are both shorts for this component.
 				result = (string)objType.InvokeMember("PrintPickingListProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { season, warehouse, ReportName, SortOrder, SortDetails, PrintType, LoadedBy, numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.PrintPickingListProgress " + result);
 
 				return result;
@@ -485,6 +494,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 
 
@@ -495,7 +509,7 @@ namespace Zalrifen.CMAutomation
 		public string OP_PrintInvoices(int[] numbers, string season,  string ReportName, string TranType, bool OldPrint)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 			string result;
 
 			try
@@ -527,9 +541,6 @@ namespace Zalrifen.CMAutomation
 				// The second argument is fixed at 0, matching what the trace line logs.
 				result = (string)objType.InvokeMember("PrintInvoiceProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] {season, 0, ReportName, TranType, OldPrint, numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMOrderProc200.CMOrderProcessing.PrintInvoiceProgress " + result);
 
 				return result;
@@ -544,6 +555,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 		#endregion
 
@@ -560,7 +576,7 @@ namespace Zalrifen.CMAutomation
 		public string EX_ExportInvoices(int[] numbers, string TranType, bool callSQL, bool IgnoreZero)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 
 			string result;
 			string method;
@@ -599,9 +615,6 @@ namespace Zalrifen.CMAutomation
 				logger.Trace(string.Format("Invoke CMImport200.CMImport.ExportInvoiceProgress{0} {1}, {2}, {3}",   callSQL ? "SQL" : "", TranType, numbers.Length, IgnoreZero));
 				result = (string)objType.InvokeMember(method, System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { TranType, numbers, IgnoreZero });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				// This trace and the failure log always say "SQL" even when the plain method ran;
 				// use the "Calling" line to see which one was invoked.
 				logger.Trace("Ended CMImport200.CMImport.ExportInvoiceProgressSQL " + result);
@@ -618,6 +631,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 
 
@@ -630,7 +648,7 @@ namespace Zalrifen.CMAutomation
 		public string EX_ExportOrders(int[] numbers)
 		{
 			Type objType;
-			object obj;
+			object obj = null;
 
 			string result;
 
@@ -663,9 +681,6 @@ namespace Zalrifen.CMAutomation
 				// department.
 				result = (string)objType.InvokeMember("ExportOrdersProgress", System.Reflection.BindingFlags.InvokeMethod, null, obj, new object[] { numbers });
 
-				//frees (may leave open)
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
-
 				logger.Trace("Ended CMImport200.CMImport.ExportOrdersProgress " + result);
 
 				return result;
@@ -680,6 +695,11 @@ namespace Zalrifen.CMAutomation
 				}
 				return message;
 			} //try
+			finally
+			{
+				//frees (may leave open)
+				if (obj != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(obj);
+			}
 		}
 		#endregion
 	} //class

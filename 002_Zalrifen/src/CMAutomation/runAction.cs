@@ -55,7 +55,7 @@ namespace Zalrifen.CMAutomation
         /// </summary>
         public long CreateWebSession(string operatorCode, string password, string companyLetter, string companyKey, string host, string parameters, out Guid guid) //create web session
         {
-            logger.Trace("CreateWebSession Starting " + operatorCode + " " + companyLetter + " " + companyKey);
+            logger.Trace("CreateWebSession Starting " + operatorCode + " " + companyLetter + " " + MaskPassword(companyKey));
 
             guid = Guid.Empty;
 
@@ -71,12 +71,12 @@ namespace Zalrifen.CMAutomation
                     // flag before deleting it.
                     ws.activeSession(true);
 
-                    logger.Trace($@"CreateWebSession Completed {operatorCode} {companyLetter} {companyKey} {ws.UID} {guid}");
+                    logger.Trace($@"CreateWebSession Completed {operatorCode} {companyLetter} {MaskPassword(companyKey)} {ws.UID} {guid}");
 
                     return ws.UID;
                 }
 
-                logger.Trace("CreateWebSession Failed " + operatorCode + " " + companyLetter + " " + companyKey);
+                logger.Trace("CreateWebSession Failed " + operatorCode + " " + companyLetter + " " + MaskPassword(companyKey));
 
                 return 0;
             }
@@ -443,6 +443,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Is_ImportOrders Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -511,6 +518,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Is_ImportProfile Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -595,6 +609,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Is_ImportTickets Failed ");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -663,6 +684,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Is_ImportCredits Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -691,6 +719,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Is_ImportBillOrders Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -950,6 +985,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Op_ProcessOrders Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -1172,6 +1214,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Ts_ServiceTickets Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -1320,6 +1369,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception e)
             {
                 logger.Fatal(e, @"CMAutomate Op_CreateInvoice Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -1459,6 +1515,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception ex)
             {
                 logger.Fatal(ex, @"CMAutomate Op_PrintInvoice Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -1615,6 +1678,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception ex)
             {
                 logger.Fatal(ex, @"CMAutomate ex_exportinvoice Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
 
@@ -1785,6 +1855,13 @@ namespace Zalrifen.CMAutomation
             catch (Exception ex)
             {
                 logger.Fatal(ex, @"CMAutomate ex_exportinvoice Failed");
+
+                if (SessionID != 0)
+                {
+                    ws.activeSession(false);
+
+                    DeleteWebSession();
+                }
             }
         }
     }

@@ -16,7 +16,7 @@ namespace Zalrifen.Web
     {
         #region Public Variables
         /// <summary>
-        /// Primary key used by every update and delete; loadSession(long) refills it from the row.
+        /// Primary key used by every update and delete; each loadSession sets it to the loaded row's.
         /// </summary>
         public Guid GUID;
         /// <summary>
@@ -89,7 +89,7 @@ namespace Zalrifen.Web
                         // returned value to the declared size.
                         SqlParameter sCompanyKey = sSQL_CMD.Parameters.Add("@CompanyKey", SqlDbType.VarChar, 500);
                         sCompanyKey.Direction = ParameterDirection.Output;
-                        SqlParameter sParameters = sSQL_CMD.Parameters.Add("@Parameters", SqlDbType.VarChar, 500);
+                        SqlParameter sParameters = sSQL_CMD.Parameters.Add("@Parameters", SqlDbType.VarChar, -1);
                         sParameters.Direction = ParameterDirection.Output;
                         SqlParameter sHost = sSQL_CMD.Parameters.Add("@Host", SqlDbType.VarChar, 50);
                         sHost.Direction = ParameterDirection.Output;
@@ -117,6 +117,7 @@ namespace Zalrifen.Web
                         Host = (string)sHost.Value;
                         Active = (bool)sActive.Value;
                         UID = (long)sUID.Value;
+                        GUID = _GUID;
                         success = true;
                     }
                 }
@@ -150,14 +151,10 @@ namespace Zalrifen.Web
                         sCompanyLetter.Direction = ParameterDirection.Output;
                         SqlParameter sCompanyKey = sSQL_CMD.Parameters.Add("@CompanyKey", SqlDbType.VarChar, 500);
                         sCompanyKey.Direction = ParameterDirection.Output;
-                        // Size -1 declares varchar(max), so Parameters is not cut off at 500
-                        // characters here, unlike the GUID overload.
+                        // Size -1 declares varchar(max), so Parameters is not cut off.
                         SqlParameter sParameters = sSQL_CMD.Parameters.Add("@Parameters", SqlDbType.VarChar, -1);
                         sParameters.Direction = ParameterDirection.Output;
-                        // Host is declared as 20 characters here and as 50 in the GUID overload
-                        // and in createSession, so a longer host comes back shorter through this
-                        // overload.
-                        SqlParameter sHost = sSQL_CMD.Parameters.Add("@Host", SqlDbType.VarChar, 20);
+                        SqlParameter sHost = sSQL_CMD.Parameters.Add("@Host", SqlDbType.VarChar, 50);
                         sHost.Direction = ParameterDirection.Output;
                         SqlParameter sConnected = sSQL_CMD.Parameters.Add("@Connected", SqlDbType.DateTime);
                         sConnected.Direction = ParameterDirection.Output;
@@ -499,7 +496,7 @@ namespace Zalrifen.Web
                     // starts the same way, and the earlier item wins.
                     if (s.ToUpper().StartsWith(key.ToUpper()))
                     {
-                        return s.Split('=')[1];
+                        return s.Split(new[] { '=' }, 2)[1];
                     }
                 }
             }
@@ -565,8 +562,9 @@ namespace Zalrifen.Web
                 String s = GetConnectionSettings("Card Manager Company Database " + CompanyLetter);
 
                 // A null result from a missing profile makes DecodeConnectionString fail inside
-                // its own try and return "".
+                // its own try and return "", and the stored key is then left as it is.
                 s = DecodeConnectionString(s);
+                if (s == "") return false;
                 // A null Host is not equal to "", so it is appended as empty text and gives
                 // "Workstation ID=;".
                 s = s.Replace("Workstation ID=WebApp;", "Workstation ID=" + ((Host == "") ? "WebApp" : Host) + ";");
