@@ -67,6 +67,10 @@ namespace CMAutomation.Tests
         [Fact]
         public void RegistryValuesAreWrittenBackToTheSettingsFile()
         {
+            cx.WriteRegistryString("Data Sources\\Card Manager Company Database E", "DS Connection Type", "2");
+            cx.LoadConnection("E");
+            Assert.Equal("", cx.DSN);
+
             Register("E", "registryserver");
             cx.LoadConnection("E");
             Assert.Equal("registryserver", cx.Server);
@@ -156,6 +160,11 @@ namespace CMAutomation.Tests
             Assert.Equal("Third", settings.GetConnection("A", "Second").NextSibling.Attributes["ID"].Value);
             Assert.Null(settings.GetConnection("B", "Second"));
             Assert.Equal(1, new XmlDocument { InnerXml = File.ReadAllText(file) }.SelectNodes("//Setting").Count);
+
+            File.WriteAllText(file, "<?xml version=\"1.0\"?><!-- settings --><Settings></Settings>");
+            settings = new AppSettings(file);
+            settings.SaveValue("A", "Printer", "P3");
+            Assert.Equal("P3", settings.GetValue("A", "Printer"));
         }
     }
 }

@@ -54,7 +54,7 @@ namespace CardManager.CMConfiguration
         }
         private XmlNode FindCompanyNode(string Company)
         {
-            XmlNode xmlNode = xmlDoc.FirstChild;
+            XmlNode xmlNode = xmlDoc.DocumentElement;
             if (xmlNode.HasChildNodes)
             {
                 foreach (XmlNode cNode in xmlNode.ChildNodes)

@@ -83,8 +83,8 @@ namespace CardManager.CMConfiguration
 
         public string SysProvider;
         public string SysAutoTranslate;
-        public static string SysFailOver;
-        public static string SysDatabase;
+        public string SysFailOver;
+        public string SysDatabase;
         public string SysServer;
         public bool SysTrusted;
         public string SysUID;
@@ -376,6 +376,10 @@ namespace CardManager.CMConfiguration
             {
                 csname = keys.ConfigName + companyletter;
             }
+            else if (!keys.appendCompany)
+            {
+                csname = keys.ConfigName;
+            }
 
             if (!string.IsNullOrEmpty(csname))
             {
@@ -456,7 +460,7 @@ namespace CardManager.CMConfiguration
             {
                 if (key != null)
                 {
-                    byte[] buffer = (byte[])key.GetValue(itemName);
+                    byte[] buffer = (byte[])key.GetValue(itemName, new byte[0]);
                     registryOut = Encoding.ASCII.GetString(buffer, 0, buffer.Length - (buffer.Length > 0 && buffer[buffer.Length - 1] == 0 ? 1 : 0));
                     key.Close();
                 }
