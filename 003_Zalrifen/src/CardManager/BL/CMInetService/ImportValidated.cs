@@ -35,11 +35,12 @@ namespace Zalrifen.CardManager.BL.CMInetService
 
 		public string IS_ImportLineOrders()
 		{
+			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportLineOrders");
 				string _mName = "ImportLineOrders";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-				object _objServer = Activator.CreateInstance(_wsoType);
+				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportLineOrders Company " + CompanyLetter);
 				l.logmessage("ImportLineOrders Report Folder " + this.ReportFolder);
 				_wsoType.InvokeMember("CompanyCode", BindingFlags.SetProperty, null, _objServer, new object[] { CompanyLetter });
@@ -52,7 +53,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				l.logmessage("Invoke CMInetServ200.CMInetServ.ImportLineOrders");
 
 				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportLineOrders " + _result);
 
 				return _result;
@@ -65,16 +65,20 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				}
 				return _Msg;
 			}
+			finally {
+				if (_objServer != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
+			}
 
 		}
 
 		public string IS_ImportLineOrdersByProfile(string Profile, string FileName, bool SplitBySeason, string HeadOffice)
 		{
+			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportLineOrdersByProfile");
 				string _mName = "ImportLineOrdersByProfile";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-				object _objServer = Activator.CreateInstance(_wsoType);
+				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportLineOrders Company " + CompanyLetter);
 				l.logmessage("ImportLineOrders Report Folder " + this.ReportFolder);
 				_wsoType.InvokeMember("CompanyCode", BindingFlags.SetProperty, null, _objServer, new object[] { CompanyLetter });
@@ -87,7 +91,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				l.logmessage(string.Format("Invoke CMInetServ200.CMInetServ.ImportLineOrdersByProfile {0}, {1}, {2}, {3}", Profile, FileName, SplitBySeason, HeadOffice));
 
 				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, new object[] { Profile, FileName, SplitBySeason, HeadOffice });
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportLineOrdersByProfile " + _result);
 				return _result;
 			}
@@ -99,15 +102,19 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				}
 				return _Msg;
 			}
+			finally {
+				if (_objServer != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
+			}
 		}
 
 		public string IS_ImportBillOrders()
 		{
+			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.dlgImportBillOrders");
 				string _mName = "dlgImportBillOrders";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-				object _objServer = Activator.CreateInstance(_wsoType);
+				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportBillOrders Company " + CompanyLetter);
 				l.logmessage("ImportBillOrders Report Folder " + this.ReportFolder);
 				_wsoType.InvokeMember("CompanyCode", BindingFlags.SetProperty, null, _objServer, new object[] { CompanyLetter });
@@ -120,7 +127,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				l.logmessage("Invoke CMInetServ200.CMInetServ.dlgImportBillOrders");
 
 				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
 				l.logmessage("Ended CMInetServ200.CMInetServ.dlgImportBillOrders " + _result);
 
 				return _result;
@@ -133,15 +139,19 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				}
 				return _Msg;
 			}
+			finally {
+				if (_objServer != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
+			}
 		}
 
 		public string IS_ImportTickets()
 		{
+			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportTickets..");
 				string _mName = "ImportTickets";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-				object _objServer = Activator.CreateInstance(_wsoType);
+				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportTickets Company " + CompanyLetter);
 				l.logmessage("ImportTickets Report Folder " + this.ReportFolder);
 				_wsoType.InvokeMember("CompanyCode", BindingFlags.SetProperty, null, _objServer, new object[] {CompanyLetter});
@@ -154,7 +164,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				l.logmessage("Invoke CMInetServ200.CMInetServ.ImportTickets");
 
 				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportTickets " + _result);
 
 				return _result;
@@ -167,16 +176,20 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				}
 				return _Msg;
 			}
+			finally {
+				if (_objServer != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
+			}
 		}
 
 		public string IS_ImportCredits()
 		{
+			object _objServer = null;
 			try
 			{
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportCredits");
 				string _mName = "ImportCredits";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
-				object _objServer = Activator.CreateInstance(_wsoType);
+				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportCredits Company " + CompanyLetter);
 				l.logmessage("ImportCredits Report Folder " + this.ReportFolder);
 				_wsoType.InvokeMember("CompanyCode", BindingFlags.SetProperty, null, _objServer, new object[] { CompanyLetter });
@@ -189,7 +202,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				l.logmessage("Invoke CMInetServ200.CMInetServ.ImportCredits");
 
 				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
-				System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportCredits " + _result);
 				return _result;
 			}
@@ -200,6 +212,10 @@ namespace Zalrifen.CardManager.BL.CMInetService
 					_Msg = _Msg + ": " + _e.InnerException.Message;
 				}
 				return _Msg;
+			}
+			finally
+			{
+				if (_objServer != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_objServer);
 			}
 		}
 		#endregion
