@@ -53,6 +53,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string OP_ProcessOrders(int[] numbers, string ProcMode, string season)
         {
+            object cmOrderProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.ProcessLineOrdersProgress");
@@ -60,7 +61,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 // CreateInstance(null) then throws into the catch below. That is why the catch
                 // message speaks of loading the DLL.
                 Type objectType = Type.GetTypeFromProgID("CMOrderProc200.CMOrderProcessing");
-                object cmOrderProcessing = Activator.CreateInstance(objectType);
+                cmOrderProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("OP_ProcessOrders Company " + CompanyLetter);
                 l.logmessage("OP_ProcessOrders Report Folder " + ReportFolder);
@@ -89,9 +90,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 // and that exception is also turned into a "!!!" reply.
                 string r = (string)objectType.InvokeMember("ProcessLineOrdersProgress", BindingFlags.InvokeMethod, null, cmOrderProcessing, new object[] { season, 0, false, ProcMode == "B", "D", false, numbers });
 
-                // The release only runs on success. If any call above throws, the object is left
-                // for the garbage collector to free.
-                Marshal.FinalReleaseComObject(cmOrderProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.ProcessLineOrdersProgress " + r);
                 return r;
 
@@ -107,6 +105,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmOrderProcessing != null) Marshal.FinalReleaseComObject(cmOrderProcessing);
+            }
         }
 
         /// <summary>
@@ -115,11 +117,12 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string OP_CreateInvoices(int[] numbers)
         {
+            object cmOrderProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.CreateInvoicesProgress");
                 Type objectType = Type.GetTypeFromProgID("CMOrderProc200.CMOrderProcessing");
-                object cmOrderProcessing = Activator.CreateInstance(objectType);
+                cmOrderProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("OP_CreateInvoices Company " + CompanyLetter);
                 l.logmessage("OP_CreateInvoices Report Folder " + ReportFolder);
@@ -136,7 +139,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
 
                 l.logmessage(String.Format("Invoke CMOrderProc200.CMOrderProcessing.CreateInvoicesProgress {0}", numbers.Length));
                 string r = (string)objectType.InvokeMember("CreateInvoicesProgress", BindingFlags.InvokeMethod, null, cmOrderProcessing, new object[] { numbers });
-                Marshal.FinalReleaseComObject(cmOrderProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.CreateInvoicesProgress " + r);
                 return r;
 
@@ -149,6 +151,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmOrderProcessing != null) Marshal.FinalReleaseComObject(cmOrderProcessing);
+            }
         }
 
         /// <summary>
@@ -157,11 +163,12 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string OP_CreateConsignmentTransfer(int[] numbers)
         {
+            object cmOrderProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.CreateConsignmentTransferProgress");
                 Type objectType = Type.GetTypeFromProgID("CMOrderProc200.CMOrderProcessing");
-                object cmOrderProcessing = Activator.CreateInstance(objectType);
+                cmOrderProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("CreateConsignmentTransferProgress Company " + CompanyLetter);
 
@@ -176,7 +183,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
 
                 l.logmessage(String.Format("Invoke CMOrderProc200.CMOrderProcessing.CreateConsignmentTransferProgress {0}", numbers.Length));
                 string r = (string)objectType.InvokeMember("CreateConsignmentTransferProgress", BindingFlags.InvokeMethod, null, cmOrderProcessing, new object[] { numbers });
-                Marshal.FinalReleaseComObject(cmOrderProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.CreateConsignmentTransferProgress " + r);
                 return r;
 
@@ -189,6 +195,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmOrderProcessing != null) Marshal.FinalReleaseComObject(cmOrderProcessing);
+            }
         }
 
         /// <summary>
@@ -198,13 +208,14 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string TS_ServiceTickets(int[] numbers, string season, Int16 warehouse, Int16 minTickets, string serviceGroup, bool incBackLog, DateTime DespDate)
         {
+            object cmTicketProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.ProcessTicketOrdersProgress");
                 // This ProgID differs from the order wrappers, so the error text below names a
                 // different DLL.
                 Type objectType = Type.GetTypeFromProgID("CMTickProc200.CMTicketProcessing");
-                object cmTicketProcessing = Activator.CreateInstance(objectType);
+                cmTicketProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("TS_ServiceTickets Company " + CompanyLetter);
                 l.logmessage("TS_ServiceTickets Report Folder " + ReportFolder);
@@ -222,7 +233,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 l.logmessage(String.Format("Invoke CMOrderProc200.CMOrderProcessing.ProcessTicketOrdersProgress {0}, {1}, {2}, {3}, {4}, {5}, {6}", season, warehouse, minTickets, serviceGroup, incBackLog, DespDate, numbers.Length));
                 string r = (string)objectType.InvokeMember("ProcessTicketOrdersProgress", BindingFlags.InvokeMethod, null, cmTicketProcessing, new object[] { season, warehouse, minTickets, serviceGroup, incBackLog, DespDate, numbers });
 
-                Marshal.FinalReleaseComObject(cmTicketProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.ProcessTicketOrdersProgress " + r);
                 return r;
 
@@ -237,6 +247,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmTicketProcessing != null) Marshal.FinalReleaseComObject(cmTicketProcessing);
+            }
         }
 
         /// <summary>
@@ -245,11 +259,12 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string TS_PrintTickets(int[] numbers, string season, short warehouse, string ReportName, string SortOrder, string SortDetail, bool Reverse, string PrintType, string PrintOption, string PlanType, short TktStyle, string LoadedBy)
         {
+            object cmTicketProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.PrintTicketsProgress");
                 Type objectType = Type.GetTypeFromProgID("CMTickProc200.CMTicketProcessing");
-                object cmTicketProcessing = Activator.CreateInstance(objectType);
+                cmTicketProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("TS_PrintTickets Company " + CompanyLetter);
                 l.logmessage("TS_PrintTickets Report Folder " + ReportFolder);
@@ -267,7 +282,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 l.logmessage(String.Format("Invoke CMOrderProc200.CMOrderProcessing.PrintTicketsProgress {0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}", season, warehouse, ReportName, SortOrder, SortDetail, Reverse, PrintType, PrintOption, PlanType, TktStyle, LoadedBy, numbers.Length));
                 string r = (string)objectType.InvokeMember("PrintTicketsProgress", BindingFlags.InvokeMethod, null, cmTicketProcessing, new object[] { season, warehouse, ReportName, SortOrder, SortDetail, Reverse, PrintType, PrintOption, PlanType, TktStyle, LoadedBy, numbers });
 
-                Marshal.FinalReleaseComObject(cmTicketProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.PrintTicketsProgress " + r);
                 return r;
 
@@ -280,6 +294,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmTicketProcessing != null) Marshal.FinalReleaseComObject(cmTicketProcessing);
+            }
         }
 
         /// <summary>
@@ -288,11 +306,12 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string OP_PrintShippingDocs(int[] numbers, string season, Int16 warehouse, string ReportName, Int16 SortOrder, bool KeepCut, bool BackOrder, bool IncludeDesignDetails, string PrintType, string LoadedBy)
         {
+            object cmOrderProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.PrintShippingDocProgress");
                 Type objectType = Type.GetTypeFromProgID("CMOrderProc200.CMOrderProcessing");
-                object cmOrderProcessing = Activator.CreateInstance(objectType);
+                cmOrderProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("OP_PrintShippingDocs Company " + CompanyLetter);
                 l.logmessage("OP_PrintShippingDocs Report Folder " + ReportFolder);
@@ -308,7 +327,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
 
                 l.logmessage(String.Format("Invoke CMOrderProc200.CMOrderProcessing.PrintShippingDocProgress {0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}", season, warehouse, ReportName, SortOrder, KeepCut, BackOrder, IncludeDesignDetails, PrintType, LoadedBy, numbers.Length));
                 string r = (string)objectType.InvokeMember("PrintShippingDocProgress", BindingFlags.InvokeMethod, null, cmOrderProcessing, new object[] { season, warehouse, ReportName, SortOrder, KeepCut, BackOrder, IncludeDesignDetails, PrintType, LoadedBy, numbers });
-                Marshal.FinalReleaseComObject(cmOrderProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.PrintShippingDocProgress " + r);
                 return r;
 
@@ -321,6 +339,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmOrderProcessing != null) Marshal.FinalReleaseComObject(cmOrderProcessing);
+            }
         }
 
         /// <summary>
@@ -328,11 +350,12 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string OP_PrintPickingList(int[] numbers, string season, Int16 warehouse, string ReportName, Int16 SortOrder, Int16 SortDetails, string PrintType, string LoadedBy)
         {
+            object cmOrderProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.PrintPickingListProgress");
                 Type objectType = Type.GetTypeFromProgID("CMOrderProc200.CMOrderProcessing");
-                object cmOrderProcessing = Activator.CreateInstance(objectType);
+                cmOrderProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("OP_PrintPickingList Company " + CompanyLetter);
                 l.logmessage("OP_PrintPickingList Report Folder " + ReportFolder);
@@ -348,7 +371,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
 
                 l.logmessage(String.Format("Invoke CMOrderProc200.CMOrderProcessing.PrintPickingListProgress {0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}", season, warehouse, ReportName, SortOrder, SortDetails, PrintType, LoadedBy, numbers.Length));
                 string r = (string)objectType.InvokeMember("PrintPickingListProgress", BindingFlags.InvokeMethod, null, cmOrderProcessing, new object[] { season, warehouse, ReportName, SortOrder, SortDetails, PrintType, LoadedBy, numbers });
-                Marshal.FinalReleaseComObject(cmOrderProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.PrintPickingListProgress " + r);
                 return r;
 
@@ -361,6 +383,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmOrderProcessing != null) Marshal.FinalReleaseComObject(cmOrderProcessing);
+            }
         }
 
         /// <summary>
@@ -369,11 +395,12 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string OP_PrintInvoices(int[] numbers, string season, string ReportName, string TranType, bool OldPrint)
         {
+            object cmOrderProcessing = null;
             try
             {
                 l.logmessage("Calling CMOrderProc200.CMOrderProcessing.PrintInvoiceProgress");
                 Type objectType = Type.GetTypeFromProgID("CMOrderProc200.CMOrderProcessing");
-                object cmOrderProcessing = Activator.CreateInstance(objectType);
+                cmOrderProcessing = Activator.CreateInstance(objectType);
 
                 l.logmessage("OP_PrintInvoices Company " + CompanyLetter);
                 l.logmessage("OP_PrintInvoices Report Folder " + ReportFolder);
@@ -391,7 +418,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
 
                 string r = (string)objectType.InvokeMember("PrintInvoiceProgress", BindingFlags.InvokeMethod, null, cmOrderProcessing, new object[] { season, 0, ReportName, TranType, OldPrint, numbers });
 
-                Marshal.FinalReleaseComObject(cmOrderProcessing);
                 l.logmessage("Ended CMOrderProc200.CMOrderProcessing.PrintInvoiceProgress " + r);
                 return r;
 
@@ -406,6 +432,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmOrderProcessing != null) Marshal.FinalReleaseComObject(cmOrderProcessing);
+            }
         }
 
         /// <summary>
@@ -415,12 +445,13 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string EX_ExportInvoices(int[] numbers, string TranType, bool callSQL, bool IgnoreZero)
         {
+            object cmImport = null;
             try
             {
                 l.logmessage("Calling CMImport200.CMImport.ExportInvoiceProgress" + (callSQL ? "SQL" : ""));
                 string functionName = "ExportInvoiceProgress" + (callSQL ? "SQL" : "");
                 Type objectType = Type.GetTypeFromProgID("CMImport200.CMImport");
-                object cmImport = Activator.CreateInstance(objectType);
+                cmImport = Activator.CreateInstance(objectType);
 
                 l.logmessage("EX_ExportInvoices Company " + CompanyLetter);
                 l.logmessage("EX_ExportInvoices Report Folder " + ReportFolder);
@@ -441,7 +472,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 // arguments.
                 l.logmessage(String.Format("Invoke CMImport200.CMImport.ExportInvoiceProgress{0} {1}, {2}, {3}", (callSQL ? "SQL" : ""), TranType, numbers.Length, IgnoreZero));
                 string r = (string)objectType.InvokeMember(functionName, BindingFlags.InvokeMethod, null, cmImport, new object[] { TranType, numbers, IgnoreZero });
-                Marshal.FinalReleaseComObject(cmImport);
 
                 // This end line and the failure line always name the SQL variant, whichever
                 // function was actually called. The earlier "Calling" line shows the real one.
@@ -456,6 +486,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
+            finally
+            {
+                if (cmImport != null) Marshal.FinalReleaseComObject(cmImport);
+            }
         }
 
         /// <summary>
@@ -463,11 +497,12 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
         /// </summary>
         public string EX_ExportOrders(int[] numbers)
         {
+            object cmImport = null;
             try
             {
                 l.logmessage("Calling CMImport200.CMImport.ExportOrdersProgress");
                 Type objectType = Type.GetTypeFromProgID("CMImport200.CMImport");
-                object cmImport = Activator.CreateInstance(objectType);
+                cmImport = Activator.CreateInstance(objectType);
 
                 l.logmessage("EX_ExportOrders Company " + CompanyLetter);
                 l.logmessage("EX_ExportOrders Report Folder " + ReportFolder);
@@ -484,7 +519,6 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 l.logmessage(String.Format("Invoke CMImport200.CMImport.ExportOrdersProgress {0}", numbers.Length));
                 string r = (string)objectType.InvokeMember("ExportOrdersProgress", BindingFlags.InvokeMethod, null, cmImport, new object[] { numbers });
 
-                Marshal.FinalReleaseComObject(cmImport);
                 l.logmessage("Ended CMImport200.CMImport.ExportOrdersProgress " + r);
                 return r;
 
@@ -496,6 +530,10 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 res = "!!!Could not load ActiveX Server DLL 'CMIMP200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
+            }
+            finally
+            {
+                if (cmImport != null) Marshal.FinalReleaseComObject(cmImport);
             }
         }
     }
