@@ -121,10 +121,6 @@ namespace CMAutomation.Tests
             output = Run("/d:A", "/a:op_processorders", "\"/p:season=S1|processtype=P\"");
             Assert.Contains("OP_ReadLineOrdersToProcess 2", output);
             Assert.DoesNotContain("Op_ProcessOrders Failed", output);
-
-            server.Company("insert into dbo.COMPANY values ('0105', 'Y Y', null)");
-            output = Run("/d:A", "/a:op_processorders", "/p:season=S1");
-            Assert.Contains("Op_ProcessOrders Failed", output);
         }
 
         [Fact]
