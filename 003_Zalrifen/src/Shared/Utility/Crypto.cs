@@ -9,9 +9,6 @@ namespace Zalrifen.Shared.Utility
 		public Crypto()
 		{
 		}
-		static Crypto()
-		{
-		}
 
 		public static string StringDecrypt(string encryptedValue) 
 		{      

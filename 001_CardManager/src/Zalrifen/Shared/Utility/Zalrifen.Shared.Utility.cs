@@ -11,7 +11,7 @@ namespace Zalrifen.Shared.Utility
             string value = "";
             try
             {
-                Crypto.Encrypt(ref encryptedValue, ref value, CRYPTO_KEY);
+                Encrypt(ref encryptedValue, ref value, CRYPTO_KEY);
             }
             catch
             {
@@ -25,7 +25,7 @@ namespace Zalrifen.Shared.Utility
             string value = "";
             try
             {
-                Crypto.Encrypt(ref value, ref plainTextValue, CRYPTO_KEY);
+                Encrypt(ref value, ref plainTextValue, CRYPTO_KEY);
             }
             catch
             {
@@ -34,53 +34,50 @@ namespace Zalrifen.Shared.Utility
             return value;
         }
 
-        static Crypto()
-        {
-        }
         private static void Encrypt(ref string plainText, ref string cipherText, string keyValue)
         {
-            bool flag = false;
-            string text;
+            bool encrypt = false;
+            string inputValue;
             if (! string.IsNullOrWhiteSpace(plainText))
             {
-                flag = true;
-                text = plainText;
+                encrypt = true;
+                inputValue = plainText;
             }
             else
             {
-                text = cipherText;
+                inputValue = cipherText;
             }
-            char c = 'J';
-            int num = 1;
-            int length = keyValue.Length;
-            char[] array = keyValue.ToCharArray();
-            char[] array2 = text.ToCharArray();
-            string text2 = "";
-            for (int i = 1; i <= text.Length; i++)
+            char startKey = 'J';
+            int keyPos = 1;
+            int keyLen = keyValue.Length;
+            char[] keyArray = keyValue.ToCharArray();
+            char[] inputArray = inputValue.ToCharArray();
+            string outputString = "";
+            for (int i = 1; i <= inputValue.Length; i++)
             {
-                char c2 = array2[i - 1];
-                char value = (char)((int)c2 ^ (int)array[num - 1] ^ (int)c ^ Convert.ToInt32((double)i / 6.0) % 255);
-                text2 += value.ToString();
-                if (flag)
+                char inputChar = inputArray[i - 1];
+                char outputChar = (char)(inputChar ^ keyArray[keyPos - 1] ^ startKey ^ Convert.ToInt32(i / 6.0) % 255);
+                outputString += outputChar;
+                if (encrypt)
                 {
-                    c = c2;
+                    startKey = inputChar;
                 }
                 else
                 {
-                    c = value;
+                    startKey = outputChar;
                 }
-                num++;
-                if (num > length)
+                keyPos++;
+                if (keyPos > keyLen)
                 {
-                    num = 1;
+                    keyPos = 1;
                 }
             }
-            if (flag)
+            if (encrypt)
             {
-                cipherText = text2;
+                cipherText = outputString;
                 return;
             }
-            plainText = text2;
+            plainText = outputString;
         }
     }
 }
