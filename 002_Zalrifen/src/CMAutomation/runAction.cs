@@ -35,7 +35,7 @@ namespace Zalrifen.CMAutomation
         /// <summary>
         /// Null means not yet read; see CheckForPocketLineOrders.
         /// </summary>
-        private bool? _bUsePockettLineOrders;     //is company using Pocket Line Orders
+        private bool? _bUsePocketLineOrders;     //is company using Pocket Line Orders
 
         /// <summary>
         /// Set by ReadPassThrough before each line-order query.
@@ -321,32 +321,31 @@ namespace Zalrifen.CMAutomation
 
                 // The result is cached for the life of this instance, so the COMPANY row is read
                 // at most once per run.
-                if (_bUsePockettLineOrders != null)
-                    return _bUsePockettLineOrders.GetValueOrDefault();
+                if (_bUsePocketLineOrders != null)
+                    return _bUsePocketLineOrders.GetValueOrDefault();
 
                 // The cache is set to false before the query runs. If the read throws, or the row
                 // is missing, false stays cached and later calls return it without asking again.
-                _bUsePockettLineOrders = false;
+                _bUsePocketLineOrders = false;
 
-                using (SqlConnection sqlConnection2 = new SqlConnection(_connection))
+                using (SqlConnection sqlConnection = new SqlConnection(_connection))
                 {
-                    sqlConnection2.Open();
+                    sqlConnection.Open();
 
-                    using (SqlCommand sqlCommand2 = new SqlCommand("select SBUFFER from dbo.COMPANY where KEYFIELD = @keyField", sqlConnection2))
+                    using (SqlCommand sqlCommand = new SqlCommand("select SBUFFER from dbo.COMPANY where KEYFIELD = @keyField", sqlConnection))
                     {
-                        sqlCommand2.Parameters.AddWithValue("@keyField", "0328");
+                        sqlCommand.Parameters.AddWithValue("@keyField", "0328");
 
-                        using (SqlDataReader sqlReader2 = sqlCommand2.ExecuteReader())
+                        using (SqlDataReader sqlReader = sqlCommand.ExecuteReader())
                         {
-                            if (sqlReader2.Read())
+                            if (sqlReader.Read())
                             {
-                                string left = sqlReader2.GetString(0);
                                 // PadRight(4) keeps Substring(2, 1) from throwing on short values.
                                 // "AB" becomes "AB  ", the third character is a space, and the
                                 // result is false.
-                                string rightValue = left.PadRight(4);
+                                string sbuffer = sqlReader.GetString(0).PadRight(4);
 
-                                _bUsePockettLineOrders = rightValue.Substring(2, 1) == "L";
+                                _bUsePocketLineOrders = sbuffer.Substring(2, 1) == "L";
                             }
                         }
                     }
@@ -359,9 +358,9 @@ namespace Zalrifen.CMAutomation
                 return false;
             }
 
-            logger.Info(@"Pocket Line Order Status " + _bUsePockettLineOrders.GetValueOrDefault());
+            logger.Info(@"Pocket Line Order Status " + _bUsePocketLineOrders.GetValueOrDefault());
 
-            return _bUsePockettLineOrders.GetValueOrDefault();
+            return _bUsePocketLineOrders.GetValueOrDefault();
         }
 
         /// <summary>
@@ -375,20 +374,20 @@ namespace Zalrifen.CMAutomation
             {
                 logger.Trace("checkOrdersToImport Starting");
 
-                using (SqlConnection sqlConnection2 = new SqlConnection(_connection))
+                using (SqlConnection sqlConnection = new SqlConnection(_connection))
                 {
-                    sqlConnection2.Open();
+                    sqlConnection.Open();
 
-                    using (SqlCommand sqlCommand2 = new SqlCommand("SELECT Count(OODET.DETID) AS CountOfDETID " +
+                    using (SqlCommand sqlCommand = new SqlCommand("SELECT Count(OODET.DETID) AS CountOfDETID " +
                                                                    "FROM dbo.OOHEAD INNER JOIN dbo.OODET ON OOHEAD.HEADID = OODET.HEADID " +
                                                                    " WHERE (OOHEAD.DETAILSVALID = 1) AND (OOHEAD.TYPE = 'L' OR OOHEAD.TYPE = 'R' OR OOHEAD.TYPE = 'F'" +
-                                                                   (_bUsePockettLineOrders.GetValueOrDefault() == true ? " OR OOHEAD.TYPE = 'T'" : "") +
-                                                                   ")", sqlConnection2))
+                                                                   (_bUsePocketLineOrders.GetValueOrDefault() ? " OR OOHEAD.TYPE = 'T'" : "") +
+                                                                   ")", sqlConnection))
                     {
-                        using (SqlDataReader sqlReader2 = sqlCommand2.ExecuteReader())
+                        using (SqlDataReader sqlReader = sqlCommand.ExecuteReader())
                         {
-                            if (sqlReader2.Read())
-                                count = sqlReader2.GetInt32(0);
+                            if (sqlReader.Read())
+                                count = sqlReader.GetInt32(0);
                         }
                     }
                 }
@@ -424,9 +423,9 @@ namespace Zalrifen.CMAutomation
 
                     // An empty ReportFolder is used when output goes to the printer; otherwise
                     // reports go to the company's auto reports folder.
-                    ImportValidated fi_cmws = new ImportValidated(ws.SystemKey, ws.Operator, ws.UID, ws.CompanyLetter, ws.CompanyKey) { ReportFolder = _ToPrinter ? "" : _autoReports };
+                    ImportValidated importValidated = new ImportValidated(ws.SystemKey, ws.Operator, ws.UID, ws.CompanyLetter, ws.CompanyKey) { ReportFolder = _ToPrinter ? "" : _autoReports };
 
-                    var _message = fi_cmws.IS_ImportLineOrders();
+                    var _message = importValidated.IS_ImportLineOrders();
 
                     // The session is marked inactive before it is deleted.
                     ws.activeSession(false);
@@ -492,7 +491,7 @@ namespace Zalrifen.CMAutomation
                         }
                         else
                         {
-                            ImportValidated fi_cmws = new ImportValidated(ws.SystemKey, ws.Operator, ws.UID, ws.CompanyLetter, ws.CompanyKey)
+                            ImportValidated importValidated = new ImportValidated(ws.SystemKey, ws.Operator, ws.UID, ws.CompanyLetter, ws.CompanyKey)
                             {
                                 ReportFolder = _ToPrinter ? "" : _autoReports
                             };
@@ -500,7 +499,7 @@ namespace Zalrifen.CMAutomation
                             Console.WriteLine(@"CMAutomate Is_ImportProfile Importing " + file);
                             logger.Info(@"CMAutomate Is_ImportProfile Importing " + file);
 
-                            string _message = fi_cmws.IS_ImportLineOrdersByProfile(strProfile, file, bSplitBySeason, headoffice);
+                            string _message = importValidated.IS_ImportLineOrdersByProfile(strProfile, file, bSplitBySeason, headoffice);
                             logger.Info(@"CMAutomate Is_ImportProfile " + file + " " + _message + @" Completed");
                         }
                     }
@@ -536,9 +535,9 @@ namespace Zalrifen.CMAutomation
             {
                 logger.Trace("CheckTicketsToImport Starting");
 
-                using (SqlConnection sqlConnection2 = new SqlConnection(_connection))
+                using (SqlConnection sqlConnection = new SqlConnection(_connection))
                 {
-                    sqlConnection2.Open();
+                    sqlConnection.Open();
 
                     // Detail rows marked DELETE are not counted. Rows whose ERRORMESS is NULL also
                     // fail the <> test and are left out.
@@ -546,12 +545,12 @@ namespace Zalrifen.CMAutomation
                                          "FROM dbo.OOHEAD INNER JOIN dbo.OODET ON OOHEAD.HEADID = OODET.HEADID " +
                                          "WHERE (((OOHEAD.TYPE)='T') AND ((OOHEAD.DETAILSVALID)=1)) AND OODET.ERRORMESS <> 'DELETE'";
 
-                    using (SqlCommand sqlCommand2 = new SqlCommand(query, sqlConnection2))
+                    using (SqlCommand sqlCommand = new SqlCommand(query, sqlConnection))
                     {
-                        using (SqlDataReader sqlReader2 = sqlCommand2.ExecuteReader())
+                        using (SqlDataReader sqlReader = sqlCommand.ExecuteReader())
                         {
-                            if (sqlReader2.Read())
-                                count = sqlReader2.GetInt32(0);
+                            if (sqlReader.Read())
+                                count = sqlReader.GetInt32(0);
                         }
                     }
                 }
@@ -591,10 +590,10 @@ namespace Zalrifen.CMAutomation
 
                     // Ticket import always writes to the auto reports folder, whatever _ToPrinter
                     // says.
-                    ImportValidated fi_cmws =
+                    ImportValidated importValidated =
                         new ImportValidated(ws.SystemKey, ws.Operator, ws.UID, ws.CompanyLetter, ws.CompanyKey) { ReportFolder = _autoReports };
 
-                    var _message = fi_cmws.IS_ImportTickets();
+                    var _message = importValidated.IS_ImportTickets();
 
                     ws.activeSession(false);
                     DeleteWebSession();
@@ -627,17 +626,17 @@ namespace Zalrifen.CMAutomation
             {
                 logger.Trace("CheckCreditsToImport Called");
 
-                using (SqlConnection sqlConnection2 = new SqlConnection(_connection))
+                using (SqlConnection sqlConnection = new SqlConnection(_connection))
                 {
-                    sqlConnection2.Open();
+                    sqlConnection.Open();
 
                     // Counts credit headers, not details.
-                    using (SqlCommand sqlCommand2 = new SqlCommand(@"Select count(*) from dbo.OOHEAD where DETAILSVALID = 1 and TYPE = 'C'", sqlConnection2))
+                    using (SqlCommand sqlCommand = new SqlCommand(@"Select count(*) from dbo.OOHEAD where DETAILSVALID = 1 and TYPE = 'C'", sqlConnection))
                     {
-                        using (SqlDataReader sqlReader2 = sqlCommand2.ExecuteReader())
+                        using (SqlDataReader sqlReader = sqlCommand.ExecuteReader())
                         {
-                            if (sqlReader2.Read())
-                                count = sqlReader2.GetInt32(0);
+                            if (sqlReader.Read())
+                                count = sqlReader.GetInt32(0);
                         }
                     }
                 }
@@ -665,10 +664,10 @@ namespace Zalrifen.CMAutomation
 
                     if (SessionID == 0) return;
 
-                    ImportValidated fi_cmws =
+                    ImportValidated importValidated =
                         new ImportValidated(ws.SystemKey, ws.Operator, ws.UID, ws.CompanyLetter, ws.CompanyKey) { ReportFolder = _ToPrinter ? "" : _autoReports };
 
-                    var _message = fi_cmws.IS_ImportCredits();
+                    var _message = importValidated.IS_ImportCredits();
 
                     ws.activeSession(false);
 
@@ -705,10 +704,10 @@ namespace Zalrifen.CMAutomation
 
                 if (SessionID == 0) return;
 
-                ImportValidated fi_cmws =
+                ImportValidated importValidated =
                     new ImportValidated(ws.SystemKey, ws.Operator, ws.UID, ws.CompanyLetter, ws.CompanyKey) { ReportFolder = _ToPrinter ? "" : _autoReports };
 
-                var _message = fi_cmws.IS_ImportBillOrders();
+                var _message = importValidated.IS_ImportBillOrders();
 
                 ws.activeSession(false);
 
@@ -1336,13 +1335,13 @@ namespace Zalrifen.CMAutomation
                 int? exportsys = i != -1 ? _parameteritems[i].getint() : null;
 
                 i = GetParameterIndex("consigninv");
-                string conigninv = i != -1 ? _parameteritems[i].getString() : null;
+                string consigninv = i != -1 ? _parameteritems[i].getString() : null;
 
                 SessionID = CreateWebSession(_UserName, "", _company, _connection, "CMAutomate", "", out guid);
 
                 if (SessionID == 0) return;
 
-                List<int> OrdersToInvoice = OP_ReadOrdersToInvoice(season, serviceGroup, invoicedate, warehouse, loadby, ordernum, exportsys, conigninv);
+                List<int> OrdersToInvoice = OP_ReadOrdersToInvoice(season, serviceGroup, invoicedate, warehouse, loadby, ordernum, exportsys, consigninv);
 
                 if (OrdersToInvoice.Count > 0)
                 {
@@ -1482,13 +1481,13 @@ namespace Zalrifen.CMAutomation
                 if (reportname == null) reportname = "";
 
                 i = GetParameterIndex("consigninv");
-                string conigninv = i != -1 ? _parameteritems[i].getString() : null;
+                string consigninv = i != -1 ? _parameteritems[i].getString() : null;
 
                 SessionID = CreateWebSession(_UserName, "", _company, _connection, "CMAutomate", "", out guid);
 
                 if (SessionID == 0) return;
 
-                List<int> OrdersToProcess = OP_ReadOrdersPrintInvoices(season, serviceGroup, trantype, printtype, invoicenum, exportsys, conigninv);
+                List<int> OrdersToProcess = OP_ReadOrdersPrintInvoices(season, serviceGroup, trantype, printtype, invoicenum, exportsys, consigninv);
 
                 if (OrdersToProcess.Count > 0)
                 {
@@ -1641,15 +1640,15 @@ namespace Zalrifen.CMAutomation
                 int? exportsys = i != -1 ? _parameteritems[i].getint() : null;
 
                 i = GetParameterIndex("consigninv");
-                string conigninv = i != -1 ? _parameteritems[i].getString() : null;
+                string consigninv = i != -1 ? _parameteritems[i].getString() : null;
 
-                Console.WriteLine($@"Export Invoice: InvNo={invoicenum} TranType={trantype} callSQL={callSQL} ignorezero={ignorezero} ExportSystem={exportsys} ServiceGroup={serviceGroup} consigninv={conigninv}");
+                Console.WriteLine($@"Export Invoice: InvNo={invoicenum} TranType={trantype} callSQL={callSQL} ignorezero={ignorezero} ExportSystem={exportsys} ServiceGroup={serviceGroup} consigninv={consigninv}");
 
                 SessionID = CreateWebSession(_UserName, "", _company, _connection, "CMAutomate", "", out guid);
 
                 if (SessionID == 0) return;
 
-                List<int> OrdersToProcess = EX_ExportInvoices(trantype, invoicenum, incnonprinted, serviceGroup, exportsys, conigninv);
+                List<int> OrdersToProcess = EX_ExportInvoices(trantype, invoicenum, incnonprinted, serviceGroup, exportsys, consigninv);
 
                 if (OrdersToProcess?.Count > 0)
                 {
@@ -1806,7 +1805,7 @@ namespace Zalrifen.CMAutomation
                 int? exportsys = i != -1 ? _parameteritems[i].getint() : null;
 
                 i = GetParameterIndex("consigninv");
-                string conigninv = i != -1 ? _parameteritems[i].getString() : null;
+                string consigninv = i != -1 ? _parameteritems[i].getString() : null;
 
                 i = GetParameterIndex("processtype");
                 string processtype = i != -1 ? _parameteritems[i].getString() : null;
@@ -1821,14 +1820,14 @@ namespace Zalrifen.CMAutomation
                 i = GetParameterIndex("loadby");
                 string loadby = i != -1 ? _parameteritems[i].getString() : "";
 
-                logger.Info($@"Export Orders: OrderNo={ordernum} ServiceGroup={serviceGroup}, ExportSystem={exportsys}, coninv={conigninv}, "
+                logger.Info($@"Export Orders: OrderNo={ordernum} ServiceGroup={serviceGroup}, ExportSystem={exportsys}, coninv={consigninv}, "
                             + $@"Warehouse={warehouse}, released={released}, proctype={processtype}, LoadBy={loadby}");
 
                 SessionID = CreateWebSession(_UserName, "", _company, _connection, "CMAutomate", "", out guid);
 
                 if (SessionID == 0) return;
 
-                List<int> OrdersToProcess = EX_ExportOrders(ordernum, serviceGroup, exportsys, conigninv, warehouse, released, processtype, loadby);
+                List<int> OrdersToProcess = EX_ExportOrders(ordernum, serviceGroup, exportsys, consigninv, warehouse, released, processtype, loadby);
 
                 if (OrdersToProcess?.Count > 0)
                 {
