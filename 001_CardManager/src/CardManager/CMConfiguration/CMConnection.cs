@@ -213,9 +213,9 @@ namespace CardManager.CMConfiguration
             LoadConnection(companyletter, "CMCompany", out DSN, out Server, out FailOver, out Database, out UID, out Pwd, out Trusted, out Provider, out AutoTranslate);
         }
 
-        public void LoadStageConnection(string companytetter, out string dsn, out string server, out string failover, out string database, out string uid, out string pwd, out bool trusted, out string provider, out string autoTranslate)
+        public void LoadStageConnection(string companyletter, out string dsn, out string server, out string failover, out string database, out string uid, out string pwd, out bool trusted, out string provider, out string autoTranslate)
         {
-            LoadConnection(companytetter, "CMStage", out dsn, out server, out failover, out database, out uid, out pwd, out trusted, out provider, out autoTranslate);
+            LoadConnection(companyletter, "CMStage", out dsn, out server, out failover, out database, out uid, out pwd, out trusted, out provider, out autoTranslate);
         }
 
         public void LoadSystemConnection()
@@ -442,7 +442,7 @@ namespace CardManager.CMConfiguration
                     failOver = cm.Attributes["Failover_Partner"]?.Value ?? "";
                     database = cm.Attributes["Database"]?.Value ?? "";
                     uid = cm.Attributes["UserID"]?.Value ?? "";
-                    pwd = Zalrifen.Shared.Utility.Crypto.StringDecrypt(Convert.ToString(cm.Attributes["Password"]?.Value ?? ""));
+                    pwd = Zalrifen.Shared.Utility.Crypto.StringDecrypt(cm.Attributes["Password"]?.Value ?? "");
                     trusted = cm.Attributes["Integrated_Security"]?.Value == "SSPI";
                     provider = cm.Attributes["Provider"]?.Value ?? "";
                     autoTranslate = cm.Attributes["Auto_Translate"]?.Value ?? "";
@@ -509,7 +509,7 @@ namespace CardManager.CMConfiguration
 
             if (key != null)
             {
-                itemValue += Convert.ToString('\0');
+                itemValue += "\0";
                 byte[] buffer = Encoding.ASCII.GetBytes(itemValue);
                 key.SetValue(itemName, buffer, RegistryValueKind.Binary);
                 key.Close();
