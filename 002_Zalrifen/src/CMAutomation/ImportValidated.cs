@@ -54,7 +54,6 @@ namespace Zalrifen.CMAutomation
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportLineOrders");
-                String command = "ImportLineOrders";
 
                 // GetTypeFromProgID returns null for an unregistered ProgID. CreateInstance then
                 // throws, and that exception ends up in the catch.
@@ -77,7 +76,7 @@ namespace Zalrifen.CMAutomation
                 oType.InvokeMember("BlindPrepare", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace("Invoke CMInetServ200.CMInetServ.ImportLineOrders");
                 // Call Method
-                String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
+                String result = (String)oType.InvokeMember("ImportLineOrders", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace("Ended CMInetServ200.CMInetServ.ImportLineOrders " + result);
                 return result;
             }
@@ -109,7 +108,6 @@ namespace Zalrifen.CMAutomation
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportLineOrdersByProfile");
-                String command = "ImportLineOrdersByProfile";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
                 oObject = Activator.CreateInstance(oType);
@@ -125,7 +123,7 @@ namespace Zalrifen.CMAutomation
                 oType.InvokeMember("BlindPrepare", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace($"Invoke CMInetServ200.CMInetServ.ImportLineOrdersByProfile {Profile}, {FileName}, {SplitBySeason}, {HeadOffice}");
                 // Call Method
-                String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, new object[] { Profile, FileName, SplitBySeason, HeadOffice });
+                String result = (String)oType.InvokeMember("ImportLineOrdersByProfile", System.Reflection.BindingFlags.InvokeMethod, null, oObject, new object[] { Profile, FileName, SplitBySeason, HeadOffice });
                 logger.Trace("Ended CMInetServ200.CMInetServ.ImportLineOrdersByProfile " + result);
                 return result;
             }
@@ -155,7 +153,6 @@ namespace Zalrifen.CMAutomation
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.dlgImportBillOrders");
-                String command = "dlgImportBillOrders";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
                 oObject = Activator.CreateInstance(oType);
@@ -171,7 +168,7 @@ namespace Zalrifen.CMAutomation
                 oType.InvokeMember("BlindPrepare", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace("Invoke CMInetServ200.CMInetServ.dlgImportBillOrders");
                 // Call Method
-                String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
+                String result = (String)oType.InvokeMember("dlgImportBillOrders", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace("Ended CMInetServ200.CMInetServ.dlgImportBillOrders " + result);
                 return result;
             }
@@ -200,7 +197,6 @@ namespace Zalrifen.CMAutomation
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportTickets..");
-                String command = "ImportTickets";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
                 oObject = Activator.CreateInstance(oType);
@@ -216,7 +212,7 @@ namespace Zalrifen.CMAutomation
                 oType.InvokeMember("BlindPrepare", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace("Invoke CMInetServ200.CMInetServ.ImportTickets");
                 // Call Method
-                String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
+                String result = (String)oType.InvokeMember("ImportTickets", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace($"Ended CMInetServ200.CMInetServ.ImportTickets {result}");
                 return result;
             }
@@ -245,7 +241,6 @@ namespace Zalrifen.CMAutomation
             try
             {
                 logger.Trace("Calling CMInetServ200.CMInetServ.ImportCredits");
-                String command = "ImportCredits";
 
                 Type oType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
                 oObject = Activator.CreateInstance(oType);
@@ -261,7 +256,7 @@ namespace Zalrifen.CMAutomation
                 oType.InvokeMember("BlindPrepare", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace("Invoke CMInetServ200.CMInetServ.ImportCredits");
                 // Call Method
-                String result = (String)oType.InvokeMember((String)command, System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
+                String result = (String)oType.InvokeMember("ImportCredits", System.Reflection.BindingFlags.InvokeMethod, null, oObject, null);
                 logger.Trace("Ended CMInetServ200.CMInetServ.ImportCredits " + result);
                 return result;
             }

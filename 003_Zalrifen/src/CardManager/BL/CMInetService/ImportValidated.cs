@@ -38,7 +38,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportLineOrders");
-				string _mName = "ImportLineOrders";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
 				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportLineOrders Company " + CompanyLetter);
@@ -52,7 +51,7 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				_wsoType.InvokeMember("BlindPrepare", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Invoke CMInetServ200.CMInetServ.ImportLineOrders");
 
-				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
+				string _result = (string)_wsoType.InvokeMember("ImportLineOrders", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportLineOrders " + _result);
 
 				return _result;
@@ -76,7 +75,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportLineOrdersByProfile");
-				string _mName = "ImportLineOrdersByProfile";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
 				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportLineOrders Company " + CompanyLetter);
@@ -90,7 +88,7 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				_wsoType.InvokeMember("BlindPrepare", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage(string.Format("Invoke CMInetServ200.CMInetServ.ImportLineOrdersByProfile {0}, {1}, {2}, {3}", Profile, FileName, SplitBySeason, HeadOffice));
 
-				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, new object[] { Profile, FileName, SplitBySeason, HeadOffice });
+				string _result = (string)_wsoType.InvokeMember("ImportLineOrdersByProfile", BindingFlags.InvokeMethod, null, _objServer, new object[] { Profile, FileName, SplitBySeason, HeadOffice });
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportLineOrdersByProfile " + _result);
 				return _result;
 			}
@@ -112,7 +110,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.dlgImportBillOrders");
-				string _mName = "dlgImportBillOrders";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
 				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportBillOrders Company " + CompanyLetter);
@@ -126,7 +123,7 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				_wsoType.InvokeMember("BlindPrepare", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Invoke CMInetServ200.CMInetServ.dlgImportBillOrders");
 
-				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
+				string _result = (string)_wsoType.InvokeMember("dlgImportBillOrders", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Ended CMInetServ200.CMInetServ.dlgImportBillOrders " + _result);
 
 				return _result;
@@ -149,7 +146,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 			object _objServer = null;
 			try {
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportTickets..");
-				string _mName = "ImportTickets";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
 				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportTickets Company " + CompanyLetter);
@@ -163,7 +159,7 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				_wsoType.InvokeMember("BlindPrepare", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Invoke CMInetServ200.CMInetServ.ImportTickets");
 
-				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
+				string _result = (string)_wsoType.InvokeMember("ImportTickets", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportTickets " + _result);
 
 				return _result;
@@ -187,7 +183,6 @@ namespace Zalrifen.CardManager.BL.CMInetService
 			try
 			{
 				l.logmessage("Calling CMInetServ200.CMInetServ.ImportCredits");
-				string _mName = "ImportCredits";
 				Type _wsoType = Type.GetTypeFromProgID("CMInetServ200.CMInetServ");
 				_objServer = Activator.CreateInstance(_wsoType);
 				l.logmessage("ImportCredits Company " + CompanyLetter);
@@ -201,7 +196,7 @@ namespace Zalrifen.CardManager.BL.CMInetService
 				_wsoType.InvokeMember("BlindPrepare", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Invoke CMInetServ200.CMInetServ.ImportCredits");
 
-				string _result = (string)_wsoType.InvokeMember(_mName, BindingFlags.InvokeMethod, null, _objServer, null);
+				string _result = (string)_wsoType.InvokeMember("ImportCredits", BindingFlags.InvokeMethod, null, _objServer, null);
 				l.logmessage("Ended CMInetServ200.CMInetServ.ImportCredits " + _result);
 				return _result;
 			}
