@@ -63,14 +63,14 @@ namespace Zalrifen.CardManager.CMWebApp.Classes
 		public void logtidy(){
 			if (logPath == "") return;
 
-			DirectoryInfo l = new DirectoryInfo(logPath);
-			FileInfo[] files = l.GetFiles("log*.txt");
+			DirectoryInfo info = new DirectoryInfo(logPath);
+			FileInfo[] files = info.GetFiles("log*.txt");
 
-			DateTime aWeekAgo = DateTime.Now.AddDays(-14);
+			DateTime oldestlog = DateTime.Now.AddDays(-14);
 
 			foreach (FileInfo file in files)
 			{
-				if (file.LastWriteTime < aWeekAgo)
+				if (file.LastWriteTime < oldestlog)
 				{
 					file.Delete();
 				}
