@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Data.Sql;
-using System.Data.SqlClient;
 using Zalrifen.CardManager.CMWebApp.Classes;
-using System.Resources;
 using System.Reflection;
 
 namespace Zalrifen.CardManager.BL.CMOrderProcessing
@@ -100,8 +97,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 // The reply joins the outer message and, when present, the inner exception
                 // message. With reflection invocation, the inner exception usually holds the
                 // server's own error.
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -146,8 +142,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMOrderProc200.CMOrderProcessing.CreateInvoicesProgress {0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -190,8 +185,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMOrderProc200.CMOrderProcessing.CreateConsignmentTransferProgress {0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -240,10 +234,9 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMOrderProc200.CMOrderProcessing.ProcessTicketOrdersProgress {0}", ex));
-                string res;
                 // This message has an extra space after the line breaks, unlike the other
                 // wrappers. Callers that compare the text exactly should allow for it.
-                res = "!!!Could not load ActiveX Server DLL 'CMTCK200.dll';\r\n\r\n " + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMTCK200.dll';\r\n\r\n " + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -289,8 +282,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMOrderProc200.CMOrderProcessing.PrintTicketsProgress {0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMTCK200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMTCK200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -334,8 +326,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMOrderProc200.CMOrderProcessing.PrintShippingDocProgress {0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -378,8 +369,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMOrderProc200.CMOrderProcessing.PrintPickingListProgress {0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -427,8 +417,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
                 // There is no space between the method name and the exception text in this log
                 // line.
                 l.logmessage(String.Format("Failed CMOrderProc200.CMOrderProcessing.PrintInvoiceProgress{0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMORD200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -481,8 +470,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMImport200.CMImport.ExportInvoiceProgressSQL{0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMIMP200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMIMP200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }
@@ -526,8 +514,7 @@ namespace Zalrifen.CardManager.BL.CMOrderProcessing
             catch (Exception ex)
             {
                 l.logmessage(String.Format("Failed CMImport200.CMImport.ExportOrdersProgress {0}", ex));
-                string res;
-                res = "!!!Could not load ActiveX Server DLL 'CMIMP200.dll';\r\n\r\n" + ex.Message;
+                string res = "!!!Could not load ActiveX Server DLL 'CMIMP200.dll';\r\n\r\n" + ex.Message;
                 if (ex.InnerException != null) res += ": " + ex.InnerException.Message;
                 return res;
             }

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Data.Sql;
-using System.Data.SqlClient;
 
 namespace Zalrifen.CardManager.CMWebApp.Classes
 {
@@ -87,8 +85,7 @@ namespace Zalrifen.CardManager.CMWebApp.Classes
             // With no log path there is nothing to tidy. GetFiles below throws if the directory is
             // missing; the constructor catches that.
             if (logPath == "") return;
-            DirectoryInfo info;
-            info = new DirectoryInfo(logPath);
+            DirectoryInfo info = new DirectoryInfo(logPath);
 
             FileInfo[] files = info.GetFiles("log*.txt");
             // Files are removed by last write time, not by the date in the name. For example, a
