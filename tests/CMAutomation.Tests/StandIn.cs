@@ -43,7 +43,7 @@ namespace CMAutomation.Tests
 
         public static string Run(string home, params string[] args)
         {
-            using (var process = Start(home ?? NewFolder(), Built("002_Zalrifen", "CMAutomation.exe"), string.Join(" ", args)))
+            using (var process = Start(home ?? NewFolder(), Built("CMAutomation", "CMAutomation.exe"), string.Join(" ", args)))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEnd();
